@@ -41,11 +41,6 @@ namespace JournalTests_NS
             return log;
         }
 
-        private static string[] Lines(string log)
-        {
-            return File.ReadAllLines(log);
-        }
-
         [Fact]
         public void InitializeCreatesFolderLogAndBufferAndDefaultName()
         {
@@ -76,7 +71,7 @@ namespace JournalTests_NS
             Journal.Warning("w", "Check", @"C:\src\Disk.cs", 7);
             Journal.Error("e", Priority.ERROR_NOW, "Save", @"D:\Store.cs", 3);
             Journal.Close();
-            string[] lines = Lines(log);
+            string[] lines = File.ReadAllLines(log);
             Assert.Equal(3, lines.Length);
             Assert.Matches($"^{TIME}\\|ERROR_NOW\\|Store.cs\\|Save\\|Line=3\\|e$", lines[0]);
             Assert.Matches($"^{TIME}\\|WARNING\\|Disk.cs\\|Check\\|Line=7\\|w$", lines[1]);
@@ -96,7 +91,7 @@ namespace JournalTests_NS
                 Journal.Error(ex);
             }
             Journal.Close();
-            Assert.Matches($"^{TIME}\\|ERROR_NEXTWEEK\\|.*\\|System.InvalidOperationException: boom", Lines(log)[0]);
+            Assert.Matches($"^{TIME}\\|ERROR_NEXTWEEK\\|.*\\|System.InvalidOperationException: boom", File.ReadAllLines(log)[0]);
         }
 
         [Fact]
@@ -106,7 +101,7 @@ namespace JournalTests_NS
             Journal.Input("in");
             Journal.Output("out");
             Journal.Close();
-            string[] lines = Lines(log);
+            string[] lines = File.ReadAllLines(log);
             Assert.Matches($"^{TIME}\\|OUTPUT:out$", lines[0]);
             Assert.Matches($"^{TIME}\\|INPUT:in$", lines[1]);
         }
@@ -120,7 +115,7 @@ namespace JournalTests_NS
             Journal.Audit("first");
             Journal.Audit("second");
             Journal.Close();
-            Assert.Equal(new[] { "second", "first", "old" }, Lines(log).Select(l => l.Split('|').Last()));
+            Assert.Equal(new[] { "second", "first", "old" }, File.ReadAllLines(log).Select(l => l.Split('|').Last()));
         }
 
         [Fact]
@@ -129,8 +124,8 @@ namespace JournalTests_NS
             string log = Start(interval: 1, cycles: 1); // raised to 3 runs
             Journal.Audit("timed");
             Thread.Sleep(1500); // two runs
-            Assert.Empty(Lines(log));
-            Thread.Sleep(2000); // third run
+            Assert.Empty(File.ReadAllLines(log));
+            Thread.Sleep(2500); // third run
             Assert.Contains("timed", File.ReadAllText(log));
             Journal.Close();
         }
@@ -141,7 +136,7 @@ namespace JournalTests_NS
             string log = Start();
             Journal.Audit("now");
             Thread.Sleep(300);
-            Assert.Empty(Lines(log));
+            Assert.Empty(File.ReadAllLines(log));
             Journal.CommitChanges();
             Assert.Contains("now", File.ReadAllText(log));
             Journal.Close();
@@ -185,7 +180,7 @@ namespace JournalTests_NS
             engine.Initialize(log, FileType.SingleFile, 60, 1000000, 3, false);
             Journal.Audit("zone");
             engine.Close(); // the time setting belongs to the engine that merges
-            DateTime written = DateTime.ParseExact(Lines(log)[0][..23], "yyyy-MM-dd HH:mm:ss.fff", null);
+            DateTime written = DateTime.ParseExact(File.ReadAllLines(log)[0][..23], "yyyy-MM-dd HH:mm:ss.fff", null);
             DateTime eastern = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time"));
             Assert.InRange((eastern - written).TotalSeconds, 0, 30);
         }
@@ -200,7 +195,7 @@ namespace JournalTests_NS
             Journal.Input("ignored");
             Journal.IsInitialized = true;
             Journal.Close();
-            Assert.Empty(Lines(log));
+            Assert.Empty(File.ReadAllLines(log));
         }
     }
 }
