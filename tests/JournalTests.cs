@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using JournalEnums_NS;
 using JournalInterface_NS;
 using Journal_NS;
@@ -12,49 +13,41 @@ using Xunit;
 namespace JournalTests_NS
 {
     /// <summary>
-    /// Engine state is static: Journal is initialized once for the process, and each test points the
-    /// shared state at its own folder with a new JournalEngine, then writes through Journal.
+    /// Engine state is static, so tests run one at a time; each initializes Journal on its own folder
+    /// and closes it at the end.
     /// </summary>
     public class JournalTests
     {
         private const string TIME = @"\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}";
-        private static readonly string JournalLog = Path.Combine(NewFolder(), "logs", "app.log");
-
-        static JournalTests()
-        {
-            Journal.Initialize(JournalLog, FileType.SingleFile, 60);
-            Thread.Sleep(1000);
-            Journal.Close();
-        }
 
         private static string NewFolder()
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "journal-tests", Path.GetRandomFileName())).FullName;
         }
 
-        private static string Start(FileType type = FileType.SingleFile, int interval = 60, int size = 1000000, int cycles = 3)
+        private static string Start(FileType type = FileType.SingleFile, int interval = 60, int size = 1000000, int cycles = 3, bool useLocalDateTime = true)
         {
             string log = Path.Combine(NewFolder(), "app.log");
-            new JournalEngine().Initialize(log, type, interval, size, cycles);
-            Thread.Sleep(800); // the first timer run creates the log
+            Journal.Initialize(log, type, interval, size, cycles, useLocalDateTime);
+            Journal.CommitChanges(); // the first merge, which creates the log
             return log;
         }
 
         [Fact]
         public void InitializeCreatesFolderLogAndBufferAndDefaultName()
         {
-            Assert.True(File.Exists(JournalLog));
-            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(JournalLog), "app_buff.log")));
+            string log = Path.Combine(NewFolder(), "logs", "app.log");
+            Journal.Initialize(log, FileType.SingleFile, 60);
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(log) && File.Exists(log.Replace("app.log", "app_buff.log")), 5000)); // the first timer run
+            Journal.Close();
 
             string cwd = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(NewFolder());
             try
             {
-                new JournalEngine().Initialize(string.Empty, FileType.SingleFile, 60, 1000, 3);
-                Thread.Sleep(800);
+                Journal.Initialize(string.Empty, FileType.SingleFile, 60, 1000, 3);
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(JournalEngine.DEFAULT_LOG_NAME) && File.Exists("default_buff.log"), 5000));
                 Journal.Close();
-                Assert.True(File.Exists(JournalEngine.DEFAULT_LOG_NAME));
-                Assert.True(File.Exists("default_buff.log"));
             }
             finally
             {
@@ -132,13 +125,22 @@ namespace JournalTests_NS
         [Fact]
         public void CommitChangesWritesQueuedAtOnce()
         {
-            string log = Start();
+            string log = Start(interval: 1);
             Journal.Audit("now");
             Thread.Sleep(300);
             Assert.Empty(File.ReadAllLines(log));
             Journal.CommitChanges();
             Assert.Contains("now", File.ReadAllText(log));
+
+            using (new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.None)) // another program holds the log
+            {
+                Journal.Audit("held");
+                Assert.True(Task.Run(Journal.CommitChanges).Wait(10000));
+            }
+            Parallel.For(0, 100, i => { Journal.Audit("n" + i); Journal.CommitChanges(); }); // beside the timer's runs
             Journal.Close();
+            string[] lines = File.ReadAllLines(log);
+            Assert.All(Enumerable.Range(0, 100).Select(i => "|n" + i).Append("|held"), end => Assert.Single(lines, l => l.EndsWith(end)));
         }
 
         [Fact]
@@ -148,10 +150,10 @@ namespace JournalTests_NS
             Journal.Audit("last");
             Journal.Close();
             Assert.Contains("last", File.ReadAllText(log));
-            Journal.Audit("late");
+            QueueContainer.Instance.OnNotificationArrived(null, new NotificationEventArgs(new Notification("late", Priority.AUDIT)));
             Thread.Sleep(4500); // three intervals
             Assert.DoesNotContain("late", File.ReadAllText(log));
-            Journal.CommitChanges();
+            QueueContainer.Instance.Dequeue();
         }
 
         [Fact]
@@ -174,26 +176,24 @@ namespace JournalTests_NS
         [Fact]
         public void NonLocalTimeWritesEasternTime()
         {
-            string log = Path.Combine(NewFolder(), "app.log");
-            JournalEngine engine = new JournalEngine();
-            engine.Initialize(log, FileType.SingleFile, 60, 1000000, 3, false);
+            string log = Start(useLocalDateTime: false);
             Journal.Audit("zone");
-            engine.Close(); // the time setting belongs to the engine that merges
+            Journal.Close();
             DateTime written = DateTime.ParseExact(File.ReadAllLines(log)[0][..23], "yyyy-MM-dd HH:mm:ss.fff", null);
             DateTime eastern = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time"));
             Assert.InRange((eastern - written).TotalSeconds, 0, 30);
         }
 
         [Fact]
-        public void CallsBeforeInitializeWriteNothing()
+        public void CallsOutsideInitializeAndCloseWriteNothing()
         {
             string log = Start();
-            Journal.IsInitialized = false;
+            Journal.Close();
             Journal.Audit("ignored");
             Journal.Error(new Exception("ignored"));
             Journal.Input("ignored");
-            Journal.IsInitialized = true;
-            Journal.Close();
+            Journal.CommitChanges();
+            Assert.False(QueueContainer.Instance.HasContent());
             Assert.Empty(File.ReadAllLines(log));
         }
     }

@@ -6,7 +6,8 @@ using System.Runtime.CompilerServices;
 namespace JournalInterface_NS
 {
     /// <summary>
-    /// Static entry point; every call before Initialize and after a failed one is silently ignored.
+    /// Static entry point; every call before Initialize, after a failed one and after Close is
+    /// silently ignored.
     /// </summary>
     public class Journal
     {
@@ -105,6 +106,7 @@ namespace JournalInterface_NS
             if (IsInitialized == true)
             {
                 _theEngine.Close();
+                IsInitialized = false;
             }
         }
         #endregion

@@ -25,6 +25,7 @@ namespace Journal_NS
         private static string _filenameLog;
         private static string _filenameBuffer;
         private static int _filesizeMax;
+        private static object _accessToFiles = new object();
         #endregion
         //------------------------
         // Enums & Constants
@@ -54,8 +55,8 @@ namespace Journal_NS
         #region Public Methods
         public void Initialize(string filename, FileType type, int write_interval, int sizeMax, int cycles, bool useLocalDateTime = true)
         {
-            // Subscribing adds a handler on each call, so calling Initialize twice on one engine
-            // enqueues every notification twice.
+            // The handler is removed before it is added, so an engine initialized again after
+            // Close enqueues each notification once.
             _theQueue = QueueContainer.Instance;
             // An empty name falls back to the default; the buffer name and the archive name are
             // both derived from this value.
@@ -80,6 +81,7 @@ namespace Journal_NS
             _cyclesCounter = 0;
             useLocalTime = useLocalDateTime;
 
+            NotificationToSend -= new NotificationEventHandler(_theQueue.OnNotificationArrived);
             NotificationToSend += new NotificationEventHandler(_theQueue.OnNotificationArrived);
             OnStart();
         }
@@ -120,7 +122,8 @@ namespace Journal_NS
         protected void OnStart()
         {
             // The first run fires after 500 ms; each run then resets the interval to the
-            // configured seconds.
+            // configured seconds. A timer from an earlier start is disposed, so only one runs.
+            _timer?.Dispose();
             _timer = new System.Timers.Timer(500);
             _timer.Elapsed += OnTimedEvent;
             _timer.AutoReset = true;
@@ -132,8 +135,8 @@ namespace Journal_NS
         }
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
-            // Timer callbacks run on pool threads and can overlap with CommitChanges or Close,
-            // since nothing here serialises ProcessFromQueue.
+            // Timer callbacks run on pool threads; ProcessFromQueue locks, so they wait for a
+            // CommitChanges or Close that is merging.
             _timer.Interval = _writeInterval * 1000;
             ProcessFromQueue();
         }
@@ -174,51 +177,54 @@ namespace Journal_NS
         }
         private void ProcessFromQueue(bool commitIgnoringCyclesCounter = false)
         {
-            try
+            lock (_accessToFiles)
             {
-                if (_theQueue.HasContent())
+                try
                 {
-                    _newEntriesExist = true;
-                    string readEntries = ReadEntireQueue();
-                    WriteToFile(_filenameBuffer, readEntries, FileMode.Append);
-                }
-
-                _cyclesCounter++;
-                // The very first run always merges, so the log and buffer files are created at
-                // start even with nothing queued.
-                if ((_cyclesCounter >= _minReadCycles && _newEntriesExist) || _firstTimeRun || commitIgnoringCyclesCounter)
-                {
-                    _newEntriesExist = false;
-                    _firstTimeRun = false;
-                    _cyclesCounter = 0;
-
-                    string readContent = ReadFromFile(_filenameLog);
-                    // New entries go before the old content, which keeps the newest entry at the
-                    // top of the log.
-                    string updatedContent = ProcessBuffer() + readContent;
-
-                    WriteToFile(_filenameLog, updatedContent, FileMode.Create);
-                    // The buffer is emptied only after the log write, so an exception in between
-                    // leaves its entries to be merged again next time.
-                    WriteToFile(_filenameBuffer, string.Empty, FileMode.Create);
-
-                    // Counts characters, not UTF-8 bytes, so non-ASCII text lets the file grow
-                    // past the limit in bytes.
-                    int updatedSize = updatedContent.Length;
-                    if (_type == FileType.MaxSizeFiles && updatedSize >= _filesizeMax) //make new file
+                    if (_theQueue.HasContent())
                     {
-                        string archiveFilename = BuildArchiveFilename();
-                        // An archive from the same second is replaced, since the timestamp has
-                        // one-second resolution.
-                        File.Delete(archiveFilename);
-                        File.Move(_filenameLog, archiveFilename);
-                        WriteToFile(_filenameLog, string.Empty, FileMode.Create); //new log file
+                        _newEntriesExist = true;
+                        string readEntries = ReadEntireQueue();
+                        WriteToFile(_filenameBuffer, readEntries, FileMode.Append);
+                    }
+
+                    _cyclesCounter++;
+                    // The very first run always merges, so the log and buffer files are created at
+                    // start even with nothing queued.
+                    if ((_cyclesCounter >= _minReadCycles && _newEntriesExist) || _firstTimeRun || commitIgnoringCyclesCounter)
+                    {
+                        _newEntriesExist = false;
+                        _firstTimeRun = false;
+                        _cyclesCounter = 0;
+
+                        string readContent = ReadFromFile(_filenameLog);
+                        // New entries go before the old content, which keeps the newest entry at the
+                        // top of the log.
+                        string updatedContent = ProcessBuffer() + readContent;
+
+                        WriteToFile(_filenameLog, updatedContent, FileMode.Create);
+                        // The buffer is emptied only after the log write, so an exception in between
+                        // leaves its entries to be merged again next time.
+                        WriteToFile(_filenameBuffer, string.Empty, FileMode.Create);
+
+                        // Counts characters, not UTF-8 bytes, so non-ASCII text lets the file grow
+                        // past the limit in bytes.
+                        int updatedSize = updatedContent.Length;
+                        if (_type == FileType.MaxSizeFiles && updatedSize >= _filesizeMax) //make new file
+                        {
+                            string archiveFilename = BuildArchiveFilename();
+                            // An archive from the same second is replaced, since the timestamp has
+                            // one-second resolution.
+                            File.Delete(archiveFilename);
+                            File.Move(_filenameLog, archiveFilename);
+                            WriteToFile(_filenameLog, string.Empty, FileMode.Create); //new log file
+                        }
                     }
                 }
-            }
-            catch(Exception ex)
-            {
-                WriteToFile(_filenameBuffer, UNEXP_ERR + ex.ToString() + Environment.NewLine, FileMode.Append);
+                catch(Exception ex)
+                {
+                    WriteToFile(_filenameBuffer, UNEXP_ERR + ex.ToString() + Environment.NewLine, FileMode.Append);
+                }
             }
         }
         private char GetPathSeparatorForOS(string input)
@@ -322,23 +328,20 @@ namespace Journal_NS
         #region Write/Read
         private void WriteToFile(string filename, string content, FileMode filemode)
         {
-            // Waits on the log file only, even when writing the buffer; if another process keeps
-            // the log open this loop never ends.
-            while (IsFileLocked())
+            // Waits on the log file only, and for at most five seconds; if another process keeps
+            // it open, the write below throws.
+            int waits = 0;
+            while (filename == _filenameLog && IsFileLocked() && waits++ < 20)
             {
                 Thread.Sleep(250);
             }
 
-            try
+            using (FileStream stream = new FileStream(filename, filemode, FileAccess.Write, FileShare.None))
             {
-                using (FileStream stream = new FileStream(filename, filemode, FileAccess.Write, FileShare.None))
-                {
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(content);
-                    int rawOffset = buffer.Length;
-                    stream.Write(buffer, 0, rawOffset);
-                }
+                byte[] buffer = System.Text.Encoding.UTF8.GetBytes(content);
+                int rawOffset = buffer.Length;
+                stream.Write(buffer, 0, rawOffset);
             }
-            catch { }
         }
         public string ReadFromFile(string filename)
         {
