@@ -36,9 +36,6 @@ namespace Journal_NS
         }
         public Notification(Exception exc, Priority priority,string member, string path, int line)
         {
-            // The first assignment is overwritten at once; ExceptionV ends up as the given
-            // exception.
-            ExceptionV = new Exception();
             ExceptionV = exc;
             Priority = priority;
             Time = DateTime.Now;
@@ -75,7 +72,7 @@ namespace Journal_NS
     /// </summary>
     public class NotificationEventArgs
     {
-        #region Private Memebers
+        #region Public Members
         public readonly Notification Note;
         #endregion
         #region Constructors

@@ -46,7 +46,7 @@ namespace Journal_NS
         {
             // Reads Count without the lock, so the answer can be out of date by the time the
             // caller acts on it.
-            return _theLocalQueue.Count <= 0 ? false : true;
+            return _theLocalQueue.Count > 0;
         }
         #endregion
         #region Helper Methods
@@ -80,8 +80,7 @@ namespace Journal_NS
         }
         public void OnNotificationArrived(object source, NotificationEventArgs e)
         {
-            Notification item = e.Note;
-            Enqueue(item);
+            Enqueue(e.Note);
         }
         #endregion
     }
