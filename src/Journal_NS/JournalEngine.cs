@@ -209,8 +209,7 @@ namespace Journal_NS
 
                         // Counts characters, not UTF-8 bytes, so non-ASCII text lets the file grow
                         // past the limit in bytes.
-                        int updatedSize = updatedContent.Length;
-                        if (_type == FileType.MaxSizeFiles && updatedSize >= _filesizeMax) //make new file
+                        if (_type == FileType.MaxSizeFiles && updatedContent.Length >= _filesizeMax) //make new file
                         {
                             string archiveFilename = BuildArchiveFilename();
                             // An archive from the same second is replaced, since the timestamp has
@@ -339,8 +338,7 @@ namespace Journal_NS
             using (FileStream stream = new FileStream(filename, filemode, FileAccess.Write, FileShare.None))
             {
                 byte[] buffer = System.Text.Encoding.UTF8.GetBytes(content);
-                int rawOffset = buffer.Length;
-                stream.Write(buffer, 0, rawOffset);
+                stream.Write(buffer, 0, buffer.Length);
             }
         }
         public string ReadFromFile(string filename)
@@ -351,10 +349,10 @@ namespace Journal_NS
             // of throwing.
             using (FileStream stream = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.ReadWrite,FileShare.None))
             {
-                int rawOffset = (int)stream.Length;
-                byte[] buffer = new byte[rawOffset];
+                int length = (int)stream.Length;
+                byte[] buffer = new byte[length];
                 // One Read call is assumed to fill the buffer for these file streams.
-                stream.Read(buffer, 0, rawOffset);
+                stream.Read(buffer, 0, length);
                 result = System.Text.Encoding.UTF8.GetString(buffer);
             }
 
