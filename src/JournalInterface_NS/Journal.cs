@@ -27,7 +27,7 @@ namespace JournalInterface_NS
         // Methods
         //------------------------
         #region Public Methods
-        public static void Initialize(string filename = "default.log", FileType type = FileType.MaxSizeFiles, int write_interval = 3, int size = 1000000, int cycles = 6, bool useLocalDateTime = true)
+        public static void Initialize(string filename = JournalEngine.DEFAULT_LOG_NAME, FileType type = FileType.MaxSizeFiles, int write_interval = 3, int size = 1000000, int cycles = 6, bool useLocalDateTime = true)
         {
             if (IsInitialized == false)
             {
